@@ -1,0 +1,145 @@
+using System;
+using System.Data.SqlClient;
+using System.Text;
+using CommandLine;
+using ConvertAccessToMysql.Components;
+using ConvertAccessToMysql.Modules;
+
+namespace ConvertAccessToMysql
+{
+    class Program
+    {
+        /// <summary>
+        /// Command-line options; Type selects the target and must be exactly "mysql", "sqlite" or
+        /// "mssql".
+        /// </summary>
+        public class Options
+        {
+            [Option('f', "file", Required = true, HelpText = "export access file path")]
+            public String ConvertFile { get; set; }
+
+            [Option('h', "host", HelpText = "mysql host")]
+            public String Host { get; set; }
+
+            [Option('p', "port", Default = "3306", HelpText = "mysql host port")]
+            public String Port { get; set; }
+
+            [Option('u', "user", Default = "root", HelpText = "mysql user")]
+            public String User { get; set; }
+
+            [Option('P', "passwd", Default = "", HelpText = "mysql user password")]
+            public String Password { get; set; }
+
+            [Option('d', "db", Required = true, HelpText = "mysql connect database name")]
+            public String DbName { get; set; }
+
+            [Option('t', "type", Required = true, HelpText = "sqlite or mysql")]
+            public String Type { get; set; }
+        }
+
+        private static Options execArgs;
+        static void Main(string[] args)
+        {
+            
+            // 执行命令行解析
+            try
+            {
+                Parser.Default.ParseArguments<Options>(args)
+                    .WithParsed(o =>
+                    {
+                        
+                        
+                        // These checks only catch empty strings; an option that was never given
+                        // stays null and passes.
+                        if(o.ConvertFile == "")
+                        {
+                            throw new Exception("need convert access file");
+                        }
+                        if(o.Host == "")
+                        {
+                            // A host is only required for server targets; SQLite takes its file
+                            // path from DbName.
+                            if(o.Type =="mysql" || o.Type == "mssql")
+                            {
+                                throw new Exception("need dist to mysql or mssql host");
+                            }
+                        }
+
+                        execArgs = o;
+                    });
+
+                // If parsing fails, WithParsed never runs and execArgs stays null, so this line
+                // throws and the catch prints its message.
+                if (execArgs.Type == "mysql")
+                {
+                    ConvertMysql();
+                }
+                else if(execArgs.Type == "sqlite")
+                {
+                    ConvertSqlite();
+                }
+                else if(execArgs.Type == "mssql")
+                {
+                    ConvertMssql();
+                }
+            }
+            catch(Exception e)
+            {
+                // All failures, including conversion errors, end up here as a one-line message
+                // with no stack trace.
+                Console.WriteLine(e.Message);
+                return;
+            }
+           
+        }
+
+
+        private static void ConvertMysql()
+        {
+            var myconf = new MysqlDBConfig()
+            {
+                Host = execArgs.Host,
+                Port = execArgs.Port,
+                User = execArgs.User,
+                Password = execArgs.Password,
+                DbName = execArgs.DbName
+            };
+            using (var c = new Modules.ConvertMysql(execArgs.ConvertFile, myconf))
+            {
+                c.Convert();
+            }
+            Console.ForegroundColor = ConsoleColor.Red;
+            Console.WriteLine("Convert access to mysql done");
+        }
+
+        private static void ConvertSqlite()
+        {
+            // For SQLite the database name is used directly as the data file path.
+            string connectString = "data source=" + execArgs.DbName + ";version=3;";
+            using (var c = new Modules.ConvertSQLite(execArgs.ConvertFile, connectString))
+            {
+                c.Convert();
+            }
+            Console.ForegroundColor = ConsoleColor.Red;
+            Console.WriteLine("Convert access to sqlite done: " + execArgs.DbName);
+        }
+
+        private static void ConvertMssql()
+        {
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder
+            {
+                UserID = execArgs.User,
+                Password = execArgs.Password,
+                DataSource = execArgs.Host + "," + execArgs.Port,
+                InitialCatalog = execArgs.DbName,
+            };
+            using (var c = new Modules.ConvertMssql(execArgs.ConvertFile, builder))
+            {
+                c.Convert();
+            }
+            Console.ForegroundColor = ConsoleColor.Red;
+            Console.WriteLine("Convert access to mssql done");
+        }
+
+    }
+}
