@@ -20,14 +20,14 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestMethod()
         {
-            var AccessFile = @"D:\actoreact\urs-2021-09-22.mdb";
+            var AccessFile = TestContext.Parameters["AccessFile"];
 
             var mysqlConf = new MysqlDBConfig
             {
-                Host = "203.0.113.1",
+                Host = TestContext.Parameters["MysqlHost"],
                 Port = "3306",
-                User = "root",
-                Password = "<password>",
+                User = TestContext.Parameters["MysqlUser"],
+                Password = TestContext.Parameters["MysqlPassword"],
                 DbName = "urs"
             };
             using (var c = new Modules.ConvertMysql(AccessFile, mysqlConf))
@@ -42,13 +42,13 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestMssql()
         {
-            var AccressFile = @"D:\actoreact\cw.mdb";
+            var AccressFile = TestContext.Parameters["AccessFile"];
 
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder
             {
-                UserID = "sa",
-                Password = "<password>",
-                DataSource = "203.0.113.2",
+                UserID = TestContext.Parameters["MssqlUser"],
+                Password = TestContext.Parameters["MssqlPassword"],
+                DataSource = TestContext.Parameters["MssqlHost"],
                 InitialCatalog = "test",
             };
 
@@ -63,8 +63,8 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestConvertSqlite()
         {
-            var AccressFile = @"D:\actoreact\type86\20240318\type86.mdb";
-            string connectString = "data source=D:\\actoreact\\export\\type86.sdb;version=3;";
+            var AccressFile = TestContext.Parameters["AccessFile"];
+            string connectString = "data source=" + TestContext.Parameters["SqliteFile"] + ";version=3;";
             using (var c = new ConvertSQLite(AccressFile, connectString))
             {
                 c.Convert();
@@ -76,7 +76,7 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestAccessColumns()
         {
-            var AccessFile = @"E:\Developer\microsoft_projects\urs - 副本.mdb";
+            var AccessFile = TestContext.Parameters["AccessFile"];
             using (var c = new AccessDB(AccessFile))
             {
                 c.Open();
@@ -97,7 +97,7 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestAccessViews()
         {
-            var AccessFile = @"E:\Developer\microsoft_projects\eMBL-copy.mdb";
+            var AccessFile = TestContext.Parameters["AccessFile"];
             using (var c = new AccessDB(AccessFile))
             {
                 c.Open();
@@ -116,7 +116,7 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestAccessViewsForDB()
         {
-            var AccessFile = @"E:\Developer\microsoft_projects\urs - 副本.mdb";
+            var AccessFile = TestContext.Parameters["AccessFile"];
             using (var c = new AccessDB(AccessFile))
             {
                 c.Open();
@@ -132,7 +132,7 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestAccessSchema()
         {
-            var AccessFile = @"C:\Users\Bellelin IDE\Documents\bellelin_efc-2019-01-23.mdb";
+            var AccessFile = TestContext.Parameters["AccessFile"];
             using (var c = new AccessDB(AccessFile))
             {
                 c.Open();

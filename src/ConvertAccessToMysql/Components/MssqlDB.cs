@@ -51,7 +51,7 @@ namespace ConvertAccessToMysql.Components
             {
                 cmd.CommandText = sql;
                 var ret = new DataTable();
-                var res = cmd.ExecuteReader();
+                using var res = cmd.ExecuteReader();
                 if (!res.HasRows)
                 {
                     return ret;
