@@ -49,13 +49,13 @@ namespace ConvertAccessToMysql
                     {
                         
                         
-                        // These checks only catch empty strings; an option that was never given
-                        // stays null and passes.
+                        // -f is required, so only an empty string reaches its check; a host that
+                        // was never given stays null and fails its check as an empty one does.
                         if(o.ConvertFile == "")
                         {
                             throw new Exception("need convert access file");
                         }
-                        if(o.Host == "")
+                        if(string.IsNullOrEmpty(o.Host))
                         {
                             // A host is only required for server targets; SQLite takes its file
                             // path from DbName.

@@ -99,5 +99,17 @@ namespace ConvertAccessToMysql
                     Is.EqualTo(new[] { "v_urs_active", "v_urs_amount" }));
             }
         }
+
+        [Test]
+        public void ProgramChecks()
+        {
+            Assert.That(Run("-t", "sqlite", "-f", "", "-d", "x.sqlite"), Does.Contain("need convert access file"));
+            var noHost = Run("-t", "mysql", "-f", AccessFile, "-d", "urs");
+            Assert.That(noHost, Does.Contain("need dist to mysql or mssql host"));
+            Assert.That(noHost, Does.Not.Contain("begin connect"));
+            var noType = Run("-f", AccessFile, "-d", "x.sqlite");
+            Assert.That(noType, Does.Contain("Required option 't, type' is missing"));
+            Assert.That(noType, Does.Not.Contain("done"));
+        }
     }
 }
