@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Installs and starts what the tests need (mdbtools, MariaDB), then builds the solution and runs its tests.
+# Installs and starts what the tests need (mdbtools, MariaDB, the SQL Server stand-in), then builds the
+# solution and runs its tests.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -18,4 +19,13 @@ fi
 mysql -u root -e "ALTER USER root@localhost IDENTIFIED VIA mysql_native_password USING PASSWORD('');
   CREATE DATABASE IF NOT EXISTS urs CHARACTER SET utf8mb4;"
 
-dotnet test BackEnd.slnx --filter "FullyQualifiedName!~TestMssql"
+dotnet build BackEnd.slnx
+
+# The SQL Server stand-in, on the port of test.runsettings, with a fresh data folder.
+data=$(mktemp -d)
+dotnet stubs/MssqlServer/bin/Debug/net10.0/MssqlServer.dll 127.0.0.1 14330 "$data" &
+stand_in=$!
+trap 'kill $stand_in; rm -rf "$data"' EXIT
+for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 1; done
+
+dotnet test BackEnd.slnx --no-build

@@ -48,7 +48,7 @@ namespace ConvertAccessToMysql
             {
                 UserID = TestContext.Parameters["MssqlUser"],
                 Password = TestContext.Parameters["MssqlPassword"],
-                DataSource = TestContext.Parameters["MssqlHost"],
+                DataSource = TestContext.Parameters["MssqlHost"] + "," + TestContext.Parameters["MssqlPort"],
                 InitialCatalog = "test",
             };
 

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -97,6 +98,35 @@ namespace ConvertAccessToMysql
                     Is.EqualTo(new[] { "few", "many" }));
                 Assert.That(Column(db.Query("select table_name from information_schema.views where table_schema = 'urs' order by table_name")),
                     Is.EqualTo(new[] { "v_urs_active", "v_urs_amount" }));
+            }
+        }
+
+        [Test]
+        public void MssqlJob()
+        {
+            var host = TestContext.Parameters["MssqlHost"];
+            var port = TestContext.Parameters["MssqlPort"];
+            var user = TestContext.Parameters["MssqlUser"];
+            var password = TestContext.Parameters["MssqlPassword"];
+            Assert.That(Run("-t", "mssql", "-f", AccessFile, "-h", host, "-p", port, "-u", user, "-P", password, "-d", "urs"),
+                Does.Contain("Convert access to mssql done"));
+
+            var builder = new SqlConnectionStringBuilder
+            {
+                UserID = user,
+                Password = password,
+                DataSource = host + "," + port,
+                InitialCatalog = "urs",
+            };
+            using (var db = new MssqlDB(builder))
+            {
+                db.Open();
+                Assert.That(Column(db.Query("select count(*) from t_urs")), Is.EqualTo(new[] { "250" }));
+                Assert.That(Column(db.Query("select urs_name from t_urs where urs_id = 3")), Is.EqualTo(new[] { "测试名称" }));
+                Assert.That(Column(db.Query("select count(*) from t_empty")), Is.EqualTo(new[] { "0" }));
+                Assert.That(Column(db.Query("select count(*) from v_urs_active")), Is.EqualTo(new[] { "167" }));
+                Assert.That(Column(db.Query("select amount from v_urs_amount where urs_id in (1, 20) order by urs_id")),
+                    Is.EqualTo(new[] { "few", "many" }));
             }
         }
 
