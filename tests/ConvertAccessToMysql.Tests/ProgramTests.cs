@@ -90,6 +90,8 @@ namespace ConvertAccessToMysql
                 var name = db.Query(columns + "'urs_name'").Rows[0];
                 Assert.That(new[] { name[0], name[1], name[2] }, Is.EqualTo(new[] { "name of the urs, it's shown on forms", "'new'", "NO" }));
                 Assert.That(db.Query(columns + "'active'").Rows[0][1], Is.EqualTo("1"));
+                Assert.That(Column(db.Query("select price from t_urs where urs_id in (1, 2) order by urs_id")),
+                    Is.EqualTo(new[] { "1.2500", "2.5000" }));
                 Assert.That(Column(db.Query("select index_name from information_schema.statistics " +
                     "where table_schema = 'urs' and table_name = 't_urs' group by index_name order by index_name")),
                     Is.EqualTo(new[] { "idx_qty_score", "idx_urs_name", "PRIMARY" }));

@@ -190,7 +190,8 @@ namespace ConvertAccessToMysql.Modules
                     typeStr = "bit";
                     break;
                 case OleDbType.Currency:
-                    typeStr = "decimal";
+                    // Access Currency keeps 4 decimal places; a bare decimal would keep none.
+                    typeStr = "decimal(19,4)";
                     break;
                 case OleDbType.Date:
                     typeStr = "datetime";
