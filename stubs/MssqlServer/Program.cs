@@ -82,7 +82,7 @@ namespace MssqlServer
                     Send(((MemoryStream)reply.BaseStream).ToArray());
                 }
             }
-            catch (Exception e) when (e is IOException || e is EndOfStreamException)
+            catch (IOException)
             {
                 // The client has gone.
             }

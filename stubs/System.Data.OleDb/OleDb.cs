@@ -46,31 +46,29 @@ namespace System.Data.OleDb
 
     public class OleDbConnection : IDisposable
     {
-        private readonly string file;
-
         public OleDbConnection(string connectionString)
         {
             var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
-            file = builder["Data Source"].ToString();
+            FileName = builder["Data Source"].ToString();
         }
 
-        internal string FileName => file;
+        internal string FileName { get; }
 
         public ConnectionState State { get; private set; } = ConnectionState.Closed;
 
         public void Open()
         {
-            if (!File.Exists(file))
+            if (!File.Exists(FileName))
             {
-                throw new OleDbException("Could not find file '" + file + "'.");
+                throw new OleDbException("Could not find file '" + FileName + "'.");
             }
             try
             {
-                Run("mdb-tables", "-1", file).ToList();
+                Run("mdb-tables", "-1", FileName).ToList();
             }
             catch (OleDbException)
             {
-                throw new OleDbException("Unrecognized database format '" + file + "'.");
+                throw new OleDbException("Unrecognized database format '" + FileName + "'.");
             }
             State = ConnectionState.Open;
         }
@@ -135,7 +133,7 @@ namespace System.Data.OleDb
                 var only = restrictions != null && restrictions.Length > tableAt ? restrictions[tableAt] : null;
                 // mdb-schema's mysql backend names each index and its columns in key order.
                 var index = new Regex(@"^ALTER TABLE `(.+?)` ADD (PRIMARY KEY|UNIQUE INDEX `(.+?)`|INDEX `(.+?)`) \((.+)\);$");
-                var args = only == null ? new[] { "--indexes", file, "mysql" } : new[] { "--indexes", "-T", only.ToString(), file, "mysql" };
+                var args = only == null ? new[] { "--indexes", FileName, "mysql" } : new[] { "--indexes", "-T", only.ToString(), FileName, "mysql" };
                 foreach (var line in Run("mdb-schema", args).ToList())
                 {
                     var m = index.Match(line);
@@ -156,9 +154,9 @@ namespace System.Data.OleDb
             {
                 restricted = new[] { null, null, "TABLE_NAME" };
                 AddColumns(t, "TABLE_NAME", "VIEW_DEFINITION");
-                foreach (var query in Run("mdb-queries", "-L", "-1", file).Where(q => q != "").ToList())
+                foreach (var query in Run("mdb-queries", "-L", "-1", FileName).Where(q => q != "").ToList())
                 {
-                    var sql = string.Join("\n", Run("mdb-queries", file, query)).Trim();
+                    var sql = string.Join("\n", Run("mdb-queries", FileName, query)).Trim();
                     if (sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
                     {
                         t.Rows.Add(query, sql);
@@ -201,7 +199,7 @@ namespace System.Data.OleDb
 
         private List<string> UserTables()
         {
-            return Run("mdb-tables", "-1", file).Where(n => n != "").ToList();
+            return Run("mdb-tables", "-1", FileName).Where(n => n != "").ToList();
         }
 
         /// <summary>The columns of one table, in their order, system tables included.</summary>
@@ -209,7 +207,7 @@ namespace System.Data.OleDb
         {
             var ret = new List<MdbColumn>();
             var column = new Regex(@"^\s+\[(.+)\]\s+(.+?)( NOT NULL)?,?\s*$");
-            foreach (var line in Run("mdb-schema", "-T", table, "--no-indexes", "--no-relations", file, "access").ToList())
+            foreach (var line in Run("mdb-schema", "-T", table, "--no-indexes", "--no-relations", FileName, "access").ToList())
             {
                 var m = column.Match(line);
                 if (!m.Success)
@@ -248,7 +246,7 @@ namespace System.Data.OleDb
         {
             var ret = new Dictionary<string, Dictionary<string, string>>();
             Dictionary<string, string> current = null;
-            foreach (var line in Run("mdb-prop", file, table).ToList())
+            foreach (var line in Run("mdb-prop", FileName, table).ToList())
             {
                 if (line.StartsWith("name: "))
                 {
