@@ -28,6 +28,7 @@ namespace AccessExport
             var service = new HttpService("127.0.0.1", port.ToString());
             service.GET("/get", c => Answer(c, "got"));
             service.POST("/post", c => Answer(c, "posted"));
+            service.GET("/fail", c => throw new System.InvalidOperationException("handler failed"));
             new Thread(service.Start) { IsBackground = true }.Start();
 
             using (var client = new HttpClient { BaseAddress = new System.Uri("http://127.0.0.1:" + port) })
@@ -51,6 +52,9 @@ namespace AccessExport
 
                 Assert.That(Body(Send(HttpMethod.Get, "/get?x=1")), Is.EqualTo("got"));
                 Assert.That(Body(Send(HttpMethod.Post, "/post")), Is.EqualTo("posted"));
+                // A handler that throws gets a 500, and the service goes on serving.
+                Assert.That(Send(HttpMethod.Get, "/fail").StatusCode, Is.EqualTo(HttpStatusCode.InternalServerError));
+                Assert.That(Body(Send(HttpMethod.Get, "/get")), Is.EqualTo("got"));
                 foreach (var (method, path) in new[] { (HttpMethod.Get, "/missing"), (HttpMethod.Get, "/post"), (HttpMethod.Post, "/get") })
                 {
                     var r = Send(method, path);

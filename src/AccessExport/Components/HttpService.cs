@@ -71,7 +71,17 @@ namespace AccessExport.Components
             }
             else
             {
-                processList[req.HttpMethod][path](context);
+                // A handler that throws, such as on a database error, gets a 500; the response is
+                // still closed below and the service goes on.
+                try
+                {
+                    processList[req.HttpMethod][path](context);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                    resp.StatusCode = (int)HttpStatusCode.InternalServerError;
+                }
             }
             Console.WriteLine(String.Format("{0}:{1}", req.HttpMethod, req.Url));
             // The response is always closed here after the handler returns, so handlers must write
