@@ -21,11 +21,11 @@ mysql -u root -e "ALTER USER root@localhost IDENTIFIED VIA mysql_native_password
 
 dotnet build BackEnd.slnx
 
-# The SQL Server stand-in, on the port of test.runsettings, with a fresh data folder.
+# The SQL Server stand-in, on SQL Server's own port, as test.runsettings says, with a fresh data folder.
 data=$(mktemp -d)
-dotnet stubs/MssqlServer/bin/Debug/net10.0/MssqlServer.dll 127.0.0.1 14330 "$data" &
+dotnet stubs/MssqlServer/bin/Debug/net10.0/MssqlServer.dll 127.0.0.1 1433 "$data" &
 stand_in=$!
 trap 'kill $stand_in; rm -rf "$data"' EXIT
-for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null && break; sleep 1; done
+for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 1; done
 
 dotnet test BackEnd.slnx --no-build

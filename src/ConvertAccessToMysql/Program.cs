@@ -21,7 +21,8 @@ namespace ConvertAccessToMysql
             [Option('h', "host", HelpText = "mysql host")]
             public String Host { get; set; }
 
-            [Option('p', "port", Default = "3306", HelpText = "mysql host port")]
+            // No default here: a port that is not given is 3306 for mysql and 1433 for mssql.
+            [Option('p', "port", HelpText = "mysql host port (3306), mssql host port (1433)")]
             public String Port { get; set; }
 
             [Option('u', "user", Default = "root", HelpText = "mysql user")]
@@ -99,7 +100,7 @@ namespace ConvertAccessToMysql
             var myconf = new MysqlDBConfig()
             {
                 Host = execArgs.Host,
-                Port = execArgs.Port,
+                Port = execArgs.Port ?? "3306",
                 User = execArgs.User,
                 Password = execArgs.Password,
                 DbName = execArgs.DbName
@@ -130,7 +131,7 @@ namespace ConvertAccessToMysql
             {
                 UserID = execArgs.User,
                 Password = execArgs.Password,
-                DataSource = execArgs.Host + "," + execArgs.Port,
+                DataSource = execArgs.Host + "," + (execArgs.Port ?? "1433"),
                 InitialCatalog = execArgs.DbName,
             };
             using (var c = new Modules.ConvertMssql(execArgs.ConvertFile, builder))

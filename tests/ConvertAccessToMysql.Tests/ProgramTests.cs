@@ -110,7 +110,8 @@ namespace ConvertAccessToMysql
             var port = TestContext.Parameters["MssqlPort"];
             var user = TestContext.Parameters["MssqlUser"];
             var password = TestContext.Parameters["MssqlPassword"];
-            Assert.That(Run("-t", "mssql", "-f", AccessFile, "-h", host, "-p", port, "-u", user, "-P", password, "-d", "urs"),
+            // No -p: the stand-in listens on SQL Server's own port, which -t mssql takes by default.
+            Assert.That(Run("-t", "mssql", "-f", AccessFile, "-h", host, "-u", user, "-P", password, "-d", "urs"),
                 Does.Contain("Convert access to mssql done"));
 
             var builder = new SqlConnectionStringBuilder
