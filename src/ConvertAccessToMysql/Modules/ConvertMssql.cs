@@ -262,7 +262,8 @@ namespace ConvertAccessToMysql.Modules
                 for (var i = 0; i < ret.FieldCount; i++)
                 {
                     cols.Add("[" + ret.GetName(i) + "]");
-                    paramsCols.Add("@" + ret.GetName(i));
+                    // A character that a parameter name cannot hold, such as a space, becomes _.
+                    paramsCols.Add("@" + Regex.Replace(ret.GetName(i), "[^a-zA-Z_0-9]", "_"));
                 }
 
                 

@@ -279,7 +279,8 @@ namespace ConvertAccessToMysql.Modules
                 for (var i = 0; i < data.FieldCount; i++)
                 {
                     names.Add("[" + data.GetName(i) + "]");
-                    param.Add("@" + data.GetName(i));
+                    // A character that a parameter name cannot hold, such as a space, becomes _.
+                    param.Add("@" + Regex.Replace(data.GetName(i), "[^a-zA-Z_0-9]", "_"));
                 }
 
                 var i_cnt = 0;
