@@ -203,7 +203,9 @@ namespace ConvertAccessToMysql.Modules
                     typeStr = "float";
                     break;
                 case OleDbType.Binary:
-                    typeStr = "binary";
+                    // A bare binary holds one byte; image holds an OLE object of any size, as text
+                    // does a memo.
+                    typeStr = "image";
                     break;
                 default:
                     // Unmapped types fall back to varchar(50), so longer values may not fit.
