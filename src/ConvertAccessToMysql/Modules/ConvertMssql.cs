@@ -322,8 +322,12 @@ namespace ConvertAccessToMysql.Modules
         private void ConvertViewsForTable()
         {
 
-            // Views come from the saved SQL stored in the t_zzw_w03_query table, and that table
-            // must exist in the Access file.
+            // Views come from the saved SQL stored in the t_zzw_w03_query table; a file without
+            // that table gets no views.
+            if (Array.IndexOf(acdb.GetDatabases(), "t_zzw_w03_query") < 0)
+            {
+                return;
+            }
             var viewData = acdb.Query("select * from t_zzw_w03_query");
             if (viewData.Rows.Count <= 0)
             {

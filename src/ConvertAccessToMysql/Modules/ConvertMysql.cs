@@ -323,6 +323,11 @@ namespace ConvertAccessToMysql.Modules
         private void ConvertViewsForTable()
         {
 
+            // An Access file without the query table has no views to build.
+            if (Array.IndexOf(acdb.GetDatabases(), "t_zzw_w03_query") < 0)
+            {
+                return;
+            }
             var viewData = acdb.Query("select * from t_zzw_w03_query");
             if(viewData.Rows.Count <= 0)
             {

@@ -113,6 +113,11 @@ namespace ConvertAccessToMysql.Modules
         /// </summary>
         private void ConvertViewsForTable()
         {
+            // An Access file without the query table has no views to build.
+            if (Array.IndexOf(acdb.GetDatabases(), "t_zzw_w03_query") < 0)
+            {
+                return;
+            }
             // When this table has no rows the returned DataTable has no columns either, so the
             // early return below guards the column lookups.
             var tbl = acdb.Query("select * from t_zzw_w03_query");
