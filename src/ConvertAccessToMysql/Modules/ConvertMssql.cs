@@ -142,7 +142,7 @@ namespace ConvertAccessToMysql.Modules
                         defStr = "1";
                     }
                 }
-                sql += " default '" + defStr + "'";
+                sql += " default '" + defStr.Replace("'", "''") + "'";
             }
             // A primary key column is always NOT NULL, whatever the source says.
             if (column.IsNullble && !column.IsPrimaryKey)

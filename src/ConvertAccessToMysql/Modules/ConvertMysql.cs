@@ -217,7 +217,7 @@ namespace ConvertAccessToMysql.Modules
                         defStr = "1";
                     }
                 }
-                sql += " default '" + defStr + "'";
+                sql += " default '" + defStr.Replace("'", "''") + "'";
             }
             if (column.IsNullble && ! column.IsPrimaryKey)
             {

@@ -188,7 +188,7 @@ namespace ConvertAccessToMysql.Modules
                         def = "1";
                     }
                 }
-                s = s + " default '" + def + "'";
+                s = s + " default '" + def.Replace("'", "''") + "'";
             }
             // A primary key is always made not null, even when the schema reports it as nullable.
             if (column.IsNullble && !column.IsPrimaryKey)
