@@ -153,14 +153,14 @@ namespace ConvertAccessToMysql.Components
         }
 
         /// <summary>
-        /// Only the first key column is returned, so in a composite key the other columns are not
-        /// marked as primary. Returns "" when there is no key.
+        /// Returns the key's one column, or "" when there is no key or the key has two or more
+        /// columns: one of those marked alone would refuse the rows that repeat its values.
         /// </summary>
         public string GetPrimaryKey(string tableName)
         {
             var val = GetSchema(OleDbSchemaGuid.Primary_Keys,
                         new object[] { null, null, tableName });
-            if (val != null)
+            if (val != null && val.Count == 1)
             {
                 return val[0]["COLUMN_NAME"].ToString();
             }
