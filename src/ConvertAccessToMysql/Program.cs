@@ -87,8 +87,9 @@ namespace ConvertAccessToMysql
             catch(Exception e)
             {
                 // All failures, including conversion errors, end up here as a one-line message
-                // with no stack trace.
+                // with no stack trace, and the exit code 1.
                 Console.WriteLine(e.Message);
+                Environment.ExitCode = 1;
                 return;
             }
            

@@ -368,7 +368,7 @@ namespace System.Data.OleDb
         }
     }
 
-    public class OleDbDataReader
+    public class OleDbDataReader : IDisposable
     {
         private readonly List<MdbColumn> columns;
         private readonly IEnumerator<object[]> rows;
@@ -385,6 +385,12 @@ namespace System.Data.OleDb
         }
 
         public bool HasRows { get; }
+
+        /// <summary>Ends the rows, and with them the mdbtools program that reads them.</summary>
+        public void Dispose()
+        {
+            rows.Dispose();
+        }
 
         public int FieldCount => columns.Count;
 

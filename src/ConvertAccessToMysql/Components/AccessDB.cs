@@ -45,7 +45,7 @@ namespace ConvertAccessToMysql.Components
             {
                 cmd.CommandText = sql;
                 var ret = new DataTable();
-                var res = cmd.ExecuteReader();
+                using var res = cmd.ExecuteReader();
                 if (res.HasRows)
                 {
                     for (var i = 0; i < res.FieldCount; i++)

@@ -55,7 +55,7 @@ namespace ConvertAccessToMysql.Components
             {
                 cmd.CommandText = sql;
                 var ret = new System.Data.DataTable();
-                var res = cmd.ExecuteReader();
+                using var res = cmd.ExecuteReader();
                 if (res.HasRows)
                 {
                     for (var i = 0; i < res.FieldCount; i++)

@@ -32,6 +32,7 @@ namespace ConvertAccessToMysql.Modules
             catch (Exception e)
             {
                 PrintLine(e.Message);
+                acdb?.Close();
                 // Rethrows with only the message, so the original exception type and stack trace
                 // are lost.
                 throw new Exception(e.Message);
@@ -253,7 +254,7 @@ namespace ConvertAccessToMysql.Modules
             using (var oleCmd = acdb.Command())
             {
                 oleCmd.CommandText = sql;
-                var ret = oleCmd.ExecuteReader();
+                using var ret = oleCmd.ExecuteReader();
                 // An empty table keeps its schema but gets no insert and no transaction.
                 if (!ret.HasRows)
                 {
@@ -274,7 +275,7 @@ namespace ConvertAccessToMysql.Modules
                                 ") values \n";
                 var insertParams = new List<SqlParameter>();
                 var insertValues = new List<string>();
-                var trans = db.Begin();
+                using var trans = db.Begin();
                 while (ret.Read())
                 {
                     if (rowNum != 0)

@@ -30,6 +30,7 @@ namespace ConvertAccessToMysql.Modules
             }catch(Exception e)
             {
                 PrintLine(e.Message);
+                acdb?.Close();
                 throw new Exception(e.Message);
             }
         }
@@ -87,7 +88,7 @@ namespace ConvertAccessToMysql.Modules
             using (var oleCmd = acdb.Command())
             {
                 oleCmd.CommandText = sql;
-                var ret = oleCmd.ExecuteReader();
+                using var ret = oleCmd.ExecuteReader();
                 if (!ret.HasRows)
                 {
                     return;
@@ -107,8 +108,8 @@ namespace ConvertAccessToMysql.Modules
                 var insertParams = new List<MySqlParameter>();
                 var insertValues = new List<string>();
                 // The transaction is begun, but the batch inserts below do not pass it; the Commit
-                // at the end of the table is the only use.
-                var trans = mydb.Begin();
+                // at the end of the table, or the rollback when a batch throws, is the only use.
+                using var trans = mydb.Begin();
                 while (ret.Read())
                 {
                     if (rowNum != 0)

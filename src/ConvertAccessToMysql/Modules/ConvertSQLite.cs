@@ -19,14 +19,23 @@ namespace ConvertAccessToMysql.Modules
 
         /// <summary>
         /// Both connections are opened here, so a failure opening either file surfaces from the
-        /// constructor and Dispose never runs for it.
+        /// constructor and Dispose never runs for it; the Access file is closed again when the
+        /// SQLite file fails to open.
         /// </summary>
         public ConvertSQLite(string srcAcFile, string distSQLite)
         {
             acdb = new AccessDB(srcAcFile);
             acdb.Open();
             sqldb = new SqliteDB(distSQLite);
-            sqldb.Open();
+            try
+            {
+                sqldb.Open();
+            }
+            catch
+            {
+                acdb.Close();
+                throw;
+            }
         }
 
         public void Dispose()
@@ -272,7 +281,7 @@ namespace ConvertAccessToMysql.Modules
             using (var cmd = acdb.Command())
             {
                 cmd.CommandText = sql;
-                var data = cmd.ExecuteReader();
+                using var data = cmd.ExecuteReader();
                 // An empty table returns here before a transaction is started.
                 if (!data.HasRows)
                 {
@@ -295,7 +304,7 @@ namespace ConvertAccessToMysql.Modules
 
                 // All batches for a table run in one transaction, so the rows are committed
                 // together at the end.
-                var tr = sqldb.Begin();
+                using var tr = sqldb.Begin();
                 while (data.Read())
                 {
                     // Every 10 rows are flushed as one multi-row INSERT. Example: 25 rows give
