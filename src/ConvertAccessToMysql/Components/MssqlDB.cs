@@ -81,7 +81,7 @@ namespace ConvertAccessToMysql.Components
         /// </summary>
         public int ExecParams(string sql, SqlParameter[] paramList)
         {
-            var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddRange(paramList);
             return cmd.ExecuteNonQuery();
@@ -89,7 +89,7 @@ namespace ConvertAccessToMysql.Components
 
         public int ExecParams(string sql, SqlParameter[] paramList, SqlTransaction tr)
         {
-            var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.Transaction = tr;
             cmd.CommandText = sql;
             cmd.Parameters.AddRange(paramList);

@@ -78,7 +78,7 @@ namespace ConvertAccessToMysql.Components
 
         public int ExecParams(string sql, MySqlParameter[] paramList)
         {
-            var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddRange(paramList);
             return cmd.ExecuteNonQuery();

@@ -83,7 +83,7 @@ namespace ConvertAccessToMysql.Components
         /// </summary>
         public int ExecParams(string sql, SQLiteParameter[] paramList)
         {
-            var cmd = conn.CreateCommand();
+            using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
             cmd.Parameters.AddRange(paramList);
             return cmd.ExecuteNonQuery();
