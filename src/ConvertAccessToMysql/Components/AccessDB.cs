@@ -96,7 +96,7 @@ namespace ConvertAccessToMysql.Components
                         HasDefault = Convert.ToBoolean(t.Rows[i]["COLUMN_HASDEFAULT"]),
                         ColumnDefault = t.Rows[i]["COLUMN_DEFAULT"].ToString(),
                         ColumnDesc = t.Rows[i]["DESCRIPTION"].ToString(),
-                        IsNullble = Convert.ToBoolean(t.Rows[i]["IS_NULLABLE"]),
+                        IsNullable = Convert.ToBoolean(t.Rows[i]["IS_NULLABLE"]),
                         IsPrimaryKey = t.Rows[i]["COLUMN_NAME"].ToString() == pkName,
                     };
                     ret.Add(ac);
@@ -226,7 +226,7 @@ namespace ConvertAccessToMysql.Components
         public string ColumnDesc { get; set; }
         public bool HasDefault { get; set; }
         public string ColumnDefault { get; set; }
-        public bool IsNullble { get; set; }
+        public bool IsNullable { get; set; }
         public bool IsPrimaryKey { get; set; }
 
         public override string ToString()

@@ -146,7 +146,7 @@ namespace ConvertAccessToMysql.Modules
                 sql += " default '" + defStr.Replace("'", "''") + "'";
             }
             // A primary key column is always NOT NULL, whatever the source says.
-            if (column.IsNullble && !column.IsPrimaryKey)
+            if (column.IsNullable && !column.IsPrimaryKey)
             {
                 sql += " null";
             }

@@ -220,7 +220,7 @@ namespace ConvertAccessToMysql.Modules
                 }
                 sql += " default '" + defStr.Replace("'", "''") + "'";
             }
-            if (column.IsNullble && ! column.IsPrimaryKey)
+            if (column.IsNullable && ! column.IsPrimaryKey)
             {
                 sql += " null";
             }

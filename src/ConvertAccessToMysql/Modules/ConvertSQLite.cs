@@ -200,7 +200,7 @@ namespace ConvertAccessToMysql.Modules
                 s = s + " default '" + def.Replace("'", "''") + "'";
             }
             // A primary key is always made not null, even when the schema reports it as nullable.
-            if (column.IsNullble && !column.IsPrimaryKey)
+            if (column.IsNullable && !column.IsPrimaryKey)
             {
                 s += " null";
             }
