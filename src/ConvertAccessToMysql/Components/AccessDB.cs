@@ -132,9 +132,9 @@ namespace ConvertAccessToMysql.Components
         /// Each schema row becomes a dictionary keyed by column name. Returns null, never an empty
         /// list, when there are no rows.
         /// </summary>
-        public List<Dictionary<string, object>> GetSchema(Guid schma, object[] schmaParams)
+        public List<Dictionary<string, object>> GetSchema(Guid schema, object[] schemaParams)
         {
-            var t = conn.GetOleDbSchemaTable(schma, schmaParams);
+            var t = conn.GetOleDbSchemaTable(schema, schemaParams);
             if (t.Rows.Count > 0)
             {
                 var ret = new List<Dictionary<string, object>>();
