@@ -42,7 +42,7 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestMssql()
         {
-            var AccressFile = TestContext.Parameters["AccessFile"];
+            var AccessFile = TestContext.Parameters["AccessFile"];
 
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder
             {
@@ -52,7 +52,7 @@ namespace ConvertAccessToMysql
                 InitialCatalog = "test",
             };
 
-            using (var c = new ConvertMssql(AccressFile, builder))
+            using (var c = new ConvertMssql(AccessFile, builder))
             {
                 c.Convert();
             }
@@ -63,9 +63,9 @@ namespace ConvertAccessToMysql
         [Test]
         public void TestConvertSqlite()
         {
-            var AccressFile = TestContext.Parameters["AccessFile"];
+            var AccessFile = TestContext.Parameters["AccessFile"];
             string connectString = "data source=" + TestContext.Parameters["SqliteFile"] + ";version=3;";
-            using (var c = new ConvertSQLite(AccressFile, connectString))
+            using (var c = new ConvertSQLite(AccessFile, connectString))
             {
                 c.Convert();
             }
